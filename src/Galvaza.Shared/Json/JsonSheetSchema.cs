@@ -189,13 +189,6 @@ public static class JsonSheetSchema
         keyType = null;
         valueType = null;
 
-        if (typeof(System.Collections.IDictionary).IsAssignableFrom(type))
-        {
-            keyType = typeof(string);
-            valueType = typeof(object);
-            return true;
-        }
-
         foreach (var interfaceType in type.GetInterfaces().Concat(new[] { type }))
         {
             if (interfaceType.IsGenericType && interfaceType.GetGenericTypeDefinition() == typeof(IDictionary<,>))
@@ -205,6 +198,13 @@ public static class JsonSheetSchema
                 valueType = args[1];
                 return true;
             }
+        }
+
+        if (typeof(System.Collections.IDictionary).IsAssignableFrom(type))
+        {
+            keyType = typeof(string);
+            valueType = typeof(object);
+            return true;
         }
 
         return false;
