@@ -44,7 +44,7 @@ public class JSonHelperTests
         var item = new Item { Name = "Arwen" };
         Assert.Equal("raw text", "raw text".SaveAsJson());
         Assert.Equal("{\"Level\":0,\"Skills\":[]}", new Item().SaveAsJson(JSonHelper.Compact));
-        Assert.Equal(new Item { Name = "Arwen" }.SaveAsJson(JSonHelper.Compact).PrettifyJson(), item.SaveAsJson());
+        Assert.Equal(item.SaveAsJson(JSonHelper.Compact).PrettifyJson(), item.SaveAsJson());
         Assert.Equal(item.SaveAsJson(), item.SaveAsJson(JSonHelper.Lenient));
 
         item.Next = item;
