@@ -1,4 +1,5 @@
 using System;
+using System.Text.Json;
 using Galvaza.Shared.Json;
 using Xunit;
 
@@ -39,6 +40,8 @@ public class ConverterTests
         Assert.Equal(TimeSpan.FromSeconds(90), read.Duration);
         Assert.Equal(new TimeSpan(8, 30, 0), read.Clock);
         Assert.Equal(new Version(1, 2, 3), read.Version);
+
+        Assert.Equal(2.72, JsonSerializer.Deserialize<Measures>("{\"Ratio\":\"2.71828\"}", JSonHelper.Lenient)!.Ratio);
     }
 
     [Fact]

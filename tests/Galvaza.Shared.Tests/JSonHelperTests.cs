@@ -31,6 +31,10 @@ public class JSonHelperTests
 
             Assert.Equal(item.SaveAsJson(), byName.Load<Item>().SaveAsJson());
             Assert.Equal(item.SaveAsJson(), byFile.Load<Item>().SaveAsJson());
+
+            item.Next = item;
+            Assert.Throws<JsonException>(() => item.Save(byName));
+            Assert.Equal("Arwen", byName.Load<Item>().Name);
         }
         finally
         {
@@ -48,12 +52,12 @@ public class JSonHelperTests
         Assert.Equal(item.SaveAsJson(), item.SaveAsJson(JSonHelper.Lenient));
 
         item.Next = item;
-        Assert.Contains("cycle", item.SaveAsJson());
+        Assert.Throws<JsonException>(() => item.SaveAsJson());
         Assert.True(item.SaveAsJson(JSonHelper.NoLoop).IsValidJson());
         Assert.True(item.SaveAsJson(JSonHelper.Deep(8)).IsValidJson());
 
         item.Next = new Item { Next = new Item() };
-        Assert.Contains("depth", item.SaveAsJson(JSonHelper.Deep(2)));
+        Assert.Throws<JsonException>(() => item.SaveAsJson(JSonHelper.Deep(2)));
     }
 
     [Fact]

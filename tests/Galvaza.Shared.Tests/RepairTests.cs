@@ -1,7 +1,13 @@
+using System.Collections.Generic;
 using Galvaza.Shared.Json;
 using Xunit;
 
 namespace Galvaza.Shared.Tests;
+
+public class Scores
+{
+    public Dictionary<string, int> Data { get; set; } = new();
+}
 
 public class RepairTests
 {
@@ -38,6 +44,9 @@ public class RepairTests
         var prose = "The quest: {\"Title\": \"t\"} as asked.".RepairJson<Quest>();
         Assert.Equal("t", prose.RepairedObject!.Title);
         Assert.Contains("Extracted JSON payload from surrounding text.", prose.IssuesFixed);
+
+        var scores = "{\"data\": {\"str\": 5}}".RepairJson<Scores>();
+        Assert.Equal(5, scores.RepairedObject!.Data["str"]);
     }
 
     [Fact]

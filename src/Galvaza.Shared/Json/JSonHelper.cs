@@ -66,9 +66,9 @@ public static class JSonHelper
         {
             return JsonSerializer.Serialize(data, settings ?? Settings);
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            return ex.Message;
+            throw;
         }
     }
 
@@ -85,9 +85,9 @@ public static class JSonHelper
 
             File.WriteAllText(f.FullName, data.SaveAsJson(settings));
         }
-        catch (Exception ex)
+        catch (Exception)
         {
-            File.WriteAllText(filename.GetFile().FullName, ex.Message);
+            throw;
         }
 
         return data;

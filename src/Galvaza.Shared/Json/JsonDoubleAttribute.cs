@@ -51,6 +51,12 @@ public class JsonDoubleAttribute : JsonConverterAttribute
                 return 0.0;
             }
 
+            if (reader.TokenType == JsonTokenType.String && options.NumberHandling.HasFlag(JsonNumberHandling.AllowReadingFromString)
+                && double.TryParse(reader.GetString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double quoted))
+            {
+                return Math.Round(quoted, _digits);
+            }
+
             if (reader.TryGetDouble(out double value))
             {
                 return Math.Round(value, _digits);

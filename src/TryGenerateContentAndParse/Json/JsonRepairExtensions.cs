@@ -257,7 +257,8 @@ namespace Galvaza.Shared.Json
 						isEnvelope = true;
 					}
 
-					if (isEnvelope)
+					if (isEnvelope && !targetType.GetProperties(BindingFlags.Public | BindingFlags.Instance)
+						.Any(p => string.Equals(p.GetCustomAttribute<JsonPropertyNameAttribute>()?.Name ?? p.Name, rootKey, StringComparison.OrdinalIgnoreCase)))
 					{
 						issuesFixed.Add($"Unwrapped root envelope key '{rootKey}'.");
 						return rootValue.DeepClone();
@@ -334,8 +335,9 @@ namespace Galvaza.Shared.Json
 			bool isCollection = IsEnumerableType(actualType, out Type elementType);
 			if (isCollection)
 			{
-				// Wrap single objects into arrays
-				if (childNode is not JsonArray)
+				// Wrap single objects into arrays; a dictionary reads its entries from a JSON object
+				if (childNode is not JsonArray && !(childNode is JsonObject && new[] { actualType }.Concat(actualType.GetInterfaces())
+					.Any(i => i.IsGenericType && (i.GetGenericTypeDefinition() == typeof(IDictionary<,>) || i.GetGenericTypeDefinition() == typeof(IReadOnlyDictionary<,>)))))
 				{
 					JsonArray wrapped = new JsonArray();
 					wrapped.Add(childNode.DeepClone());
