@@ -129,12 +129,12 @@ public static class JSonHelper
     /// Use default settings for deserialization.
     /// </summary>
     /// <typeparam name="T"></typeparam>
-    /// <param name="json"> json string</param>
+    /// <param name="filename"> json file path</param>
     /// <returns> the created object</returns>
-    public static T Load<T>(this string json)
+    public static T Load<T>(this string filename)
         where T : new()
     {
-        T? result = JsonSerializer.Deserialize<T>(File.ReadAllText(json.GetFile().FullName));
+        T? result = JsonSerializer.Deserialize<T>(File.ReadAllText(filename.GetFile().FullName));
         if (result == null)
             return new T();
         else
@@ -145,7 +145,7 @@ public static class JSonHelper
     /// Use default settings for deserialization.
     /// </summary>
     /// <typeparam name="T"></typeparam>
-    /// <param name="file"> json string</param>
+    /// <param name="file"> json file</param>
     /// <returns> the created object</returns>
     public static T Load<T>(this FileInfo file)
         where T : new()
