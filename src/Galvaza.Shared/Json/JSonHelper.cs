@@ -62,14 +62,7 @@ public static class JSonHelper
             return json;
         }
 
-        try
-        {
-            return JsonSerializer.Serialize(data, settings ?? Settings);
-        }
-        catch (Exception)
-        {
-            throw;
-        }
+        return JsonSerializer.Serialize(data, settings ?? Settings);
     }
 
     public static T Save<T>(this T data, FileInfo filename, JsonSerializerOptions settings = null!)
@@ -79,16 +72,9 @@ public static class JSonHelper
 
     public static T Save<T>(this T data, string filename, JsonSerializerOptions settings = null!)
     {
-        try
-        {
-            var f = filename.GetFile();
+        var f = filename.GetFile();
 
-            File.WriteAllText(f.FullName, data.SaveAsJson(settings));
-        }
-        catch (Exception)
-        {
-            throw;
-        }
+        File.WriteAllText(f.FullName, data.SaveAsJson(settings));
 
         return data;
     }
